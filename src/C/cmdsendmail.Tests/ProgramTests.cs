@@ -36,6 +36,9 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Directory.Delete(_folder, true);
         }
 
+        /// <summary>
+        /// Sends one message to to, cc and bcc, with From, Reply-To, Subject and priority headers.
+        /// </summary>
         [Fact]
         public void SendsToAllRecipientsWithHeaders()
         {
@@ -55,6 +58,9 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Assert.DoesNotContain("hidden@", headers);
         }
 
+        /// <summary>
+        /// Logs in to a server that requires it.
+        /// </summary>
         [Fact]
         public void LogsIn()
         {
@@ -68,6 +74,9 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Assert.Single(_server.Messages);
         }
 
+        /// <summary>
+        /// Attaches the files that exist and skips the others.
+        /// </summary>
         [Fact]
         public void AttachesExistingFiles()
         {
@@ -86,19 +95,27 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Assert.Contains("second content", Decoded(raw));
         }
 
+        /// <summary>
+        /// Embeds files in a plain and in an HTML body.
+        /// </summary>
         [Theory]
-        [InlineData("", "Body\r\n\r\nlog.txt\r\n-------\r\nlog text\r\n\r\nnone.txt\r\n--------\r\nFile was inaccessible or did not exist.")]
-        [InlineData(" html=\"true\"", "Body<br/><br/><u>log.txt</u><pre>log text</pre><br/><br/><u>none.txt</u><pre>File was inaccessible or did not exist.</pre>")]
-        public void EmbedsFilesInBody(string bodyAttributes, string expectedBody)
+        [InlineData("", "text/plain", "Body\r\n\r\nlog.txt\r\n-------\r\nlog text\r\n\r\nnone.txt\r\n--------\r\nFile was inaccessible or did not exist.")]
+        [InlineData(" html=\"true\"", "text/html", "Body<br/><br/><u>log.txt</u><pre>log text</pre><br/><br/><u>none.txt</u><pre>File was inaccessible or did not exist.</pre>")]
+        public void EmbedsFilesInBody(string bodyAttributes, string contentType, string expectedBody)
         {
             File.WriteAllText(Path.Combine(_folder, "log.txt"), "log text");
 
             (int code, _, _) = Run(Settings(FromAndTo + "<body" + bodyAttributes + ">Body</body><embedfiles><f>log.txt</f><f>none.txt</f></embedfiles>"));
 
             Assert.Equal(0, code);
-            Assert.Contains(expectedBody, Decoded(Assert.Single(_server.Messages).Raw));
+            string raw = Assert.Single(_server.Messages).Raw;
+            Assert.Contains("Content-Type: " + contentType, raw);
+            Assert.Contains(expectedBody, Decoded(raw));
         }
 
+        /// <summary>
+        /// Replaces the date and time tokens only where replacetokens is true.
+        /// </summary>
         [Fact]
         public void ReplacesTokensOnlyWhenAsked()
         {
@@ -124,6 +141,9 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Assert.Contains("B ##timenow##", raw);
         }
 
+        /// <summary>
+        /// Prints the mail's details before sending only when verbose.
+        /// </summary>
         [Fact]
         public void PrintsDetailsOnlyWhenVerbose()
         {
@@ -153,6 +173,9 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Assert.DoesNotContain("Subject: Subj", output);
         }
 
+        /// <summary>
+        /// Shows the about and usage lines without an argument.
+        /// </summary>
         [Fact]
         public void ShowsUsageWithoutArgument()
         {
@@ -164,6 +187,9 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Assert.Contains(" <xmlfile>", output);
         }
 
+        /// <summary>
+        /// Reports each error with its exit code and message.
+        /// </summary>
         [Theory]
         [InlineData(null, true, 101, "does not exist!")]
         [InlineData("<to>", true, 102, "is invalid!")]
@@ -171,16 +197,10 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
         [InlineData("<to><a>rcpt@example.com</a></to>", true, 199, "No From Address specified!")]
         [InlineData("<from>sender@example.com</from><to><a>refused1@example.com</a><a>refused2@example.com</a><a>ok@example.com</a></to>", true, 103, "Could not send mail to")]
         [InlineData(FromAndTo, false, 104, "There is a problem with the server 127.0.0.1!")]
-        public void ReportsErrorsByExitCode(string mail, bool serverRunning, int expectedCode, string expectedError)
+        public void ReportsErrorsByExitCode(string mail, bool listening, int expectedCode, string expectedError)
         {
-            if (!serverRunning)
-            {
-                _server.Stop();
-                _server = new MailServer();
-                _server.Stop();
-            }
-
-            (int code, _, string error) = Run(mail == null ? Path.Combine(_folder, "missing.xml") : Settings(mail));
+            int port = listening ? _server.Port : MailServer.FreePort();
+            (int code, _, string error) = Run(mail == null ? Path.Combine(_folder, "missing.xml") : Settings(mail, port: port));
 
             Assert.Equal(expectedCode, code);
             Assert.Contains(expectedError, error);
@@ -200,15 +220,16 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
         /// <param name="mail">The children of mail beside host.</param>
         /// <param name="login">The login children of host.</param>
         /// <param name="mailAttributes">The attributes of mail.</param>
+        /// <param name="port">The port, else the server's.</param>
         /// <returns>the path of the settings file</returns>
-        private string Settings(string mail, string login = "", string mailAttributes = "")
+        private string Settings(string mail, string login = "", string mailAttributes = "", int port = 0)
         {
             string path = Path.Combine(_folder, "mail.xml");
             File.WriteAllText(path, string.Format(
                 CultureInfo.InvariantCulture,
                 "<mail{0}><host><address>127.0.0.1</address><port>{1}</port>{2}</host>{3}</mail>",
                 mailAttributes,
-                _server.Port,
+                port == 0 ? _server.Port : port,
                 login,
                 mail));
             return path;
