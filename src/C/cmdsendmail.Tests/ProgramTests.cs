@@ -91,8 +91,9 @@ namespace elvolio.cmdtools.cmdsendmail.Tests
             Assert.Contains("name=a.txt", raw);
             Assert.Contains("name=b.txt", raw);
             Assert.DoesNotContain("missing.txt", raw);
-            Assert.Contains("first content", Decoded(raw));
-            Assert.Contains("second content", Decoded(raw));
+            string decoded = Decoded(raw);
+            Assert.Contains("first content", decoded);
+            Assert.Contains("second content", decoded);
         }
 
         /// <summary>
