@@ -441,13 +441,13 @@ namespace elvolio.cmdtools.cmdsendmail
             if (args.Length != 1)
             {
                 DisplayHelp();
-                return 100;
+                return (int)ExitCode.InvalidArguments;
             }
 
             if (!File.Exists(args[0]))
             {
                 Console.Error.WriteLine(string.Format(CultureInfo.InvariantCulture, "ERROR: File {0} does not exist!", args[0]));
-                return 101;
+                return (int)ExitCode.SettingsXmlNotFound;
             }
 
             try
@@ -470,12 +470,12 @@ namespace elvolio.cmdtools.cmdsendmail
                 Console.WriteLine("Trying to send Mail...");
                 client.Send(message);
 
-                return 0;
+                return (int)ExitCode.AllOk;
             }
             catch (XmlException e)
             {
                 Console.Error.WriteLine(string.Format(CultureInfo.InvariantCulture, "{2}ERROR: File {0} is invalid!{2}Message: {1}", args[0], e.Message, Environment.NewLine));
-                return 102;
+                return (int)ExitCode.SettingsXmlInvalid;
             }
             catch (SmtpFailedRecipientsException e)
             {
@@ -486,7 +486,7 @@ namespace elvolio.cmdtools.cmdsendmail
                 }
 
                 Console.Error.WriteLine(string.Format(CultureInfo.InvariantCulture, "{2}ERROR: Could not send mail to {0}!{2}Message: {1}", e.FailedRecipient, message, Environment.NewLine));
-                return 103;
+                return (int)ExitCode.MailNotSentError;
             }
             catch (SmtpException e)
             {
@@ -497,12 +497,12 @@ namespace elvolio.cmdtools.cmdsendmail
                 }
 
                 Console.Error.WriteLine(string.Format(CultureInfo.InvariantCulture, "{2}ERROR: There is a problem with the server {0}!{2}Message: {1}", FetchNodeData("/mail/host/address"), message, Environment.NewLine));
-                return 104;
+                return (int)ExitCode.SmtpError;
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine(string.Format(CultureInfo.InvariantCulture, "{1}ERROR: Unknown Error!{1}Message: {0}", e.Message, Environment.NewLine));
-                return 199;
+                return (int)ExitCode.UnknownError;
             }
             finally
             {
