@@ -356,9 +356,8 @@ namespace elvolio.cmdtools.cmdsendmail
             string password = FetchNodeData("/mail/host/password");
             if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
             {
-                NetworkCredential networkCredential = new NetworkCredential(username, password);
                 ret.UseDefaultCredentials = false;
-                ret.Credentials = networkCredential;
+                ret.Credentials = new NetworkCredential(username, password);
             }
 
             return ret;
